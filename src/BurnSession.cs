@@ -77,7 +77,7 @@ namespace zenmetia
 
             HttpContent httpContent = new StringContent(JsonConvert.SerializeObject(json), Encoding.UTF8, "application/json");
             httpContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-            HttpResponseMessage response = await httpClient.PostAsync("http://compile-service.example/arduino/v2/api/compile", httpContent).ConfigureAwait(false);
+            HttpResponseMessage response = await httpClient.PostAsync(System.Configuration.ConfigurationManager.AppSettings["CompileUrl"], httpContent).ConfigureAwait(false);
             var result = await response.Content.ReadAsStringAsync();
 
             JObject galteNexSendObject = new JObject();

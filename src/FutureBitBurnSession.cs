@@ -75,7 +75,7 @@ namespace zenmetia
 			};
 			HttpContent httpContent = new StringContent(JsonConvert.SerializeObject(requestObj), Encoding.UTF8, "application/json");
 			httpContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-			HttpResponseMessage response = await httpClient.PostAsync("https://www.compiler.example/arduino/v2/api/compile", httpContent).ConfigureAwait(false);
+			HttpResponseMessage response = await httpClient.PostAsync(System.Configuration.ConfigurationManager.AppSettings["FutureBitCompileUrl"], httpContent).ConfigureAwait(false);
 			
 			var result = await response.Content.ReadAsStringAsync();
 			var sendparameter = new JObject();

@@ -1,0 +1,12 @@
+namespace zenmetia
+{
+    /// <summary>
+    /// The circlebit kits, each burned by its own script.
+    /// </summary>
+    enum CircleBitType
+    {
+        Suite,
+        Lite,
+        SuiteV2
+    }
+}
