@@ -77,9 +77,8 @@ namespace zenmetia
                 id = json["id"];
                 if (json["method"] != null)
                 {
-                    var requestId = id;
                     await this.DidReceiveCall(json["method"].ToObject<string>(), json["params"] as JObject ?? new JObject(),
-                        (result, callError) => this.SendResponse(requestId, result, callError));
+                        (result, callError) => this.SendResponse(id, result, callError));
                 }
                 else
                 {
