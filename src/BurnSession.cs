@@ -202,10 +202,11 @@ namespace zenmetia
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                     process.Start();
-                    process.WaitForExit();
+                    process.BeginErrorReadLine();
                     //截取输出流
                     StreamReader reader = process.StandardOutput;
                     strOutput = reader.ReadToEnd();
+                    process.WaitForExit();
                     logger.Info(strOutput);
                     process.Close();
                     return strOutput;

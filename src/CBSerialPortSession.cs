@@ -98,6 +98,11 @@ namespace zenmetia
 		async Task<JToken> Connect(JObject parameters)
 		{
             string portName = parameters["peripheralId"]?.ToObject<string>();
+			if (serialPort != null && serialPort.IsOpen)
+			{
+				serialPort.DataReceived -= SerialPortDataReceived;
+				serialPort.Close();
+			}
 			serialPort = new SerialPort(portName, BaudRate, Parity.None, 8, StopBits.One);
 			serialPort.ReadTimeout = 2000;
 			serialPort.RtsEnable = true;
@@ -192,7 +197,7 @@ namespace zenmetia
 							(string)device.GetPropertyValue("DeviceID"),
 							(string)device.GetPropertyValue("PNPDeviceID"),
 							(string)device.GetPropertyValue("Description"),
-							matches[0].Value.Trim(new char[] { '(', ')' })
+							matches[matches.Count - 1].Value.Trim(new char[] { '(', ')' })
 						));							
 					}
 				}			

@@ -99,10 +99,11 @@ namespace zenmetia
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                     process.Start();
-                    process.WaitForExit();
+                    process.BeginErrorReadLine();
                     //截取输出流
                     StreamReader reader = process.StandardOutput;//截取输出流
                     strOutput = reader.ReadToEnd();
+                    process.WaitForExit();
                     logger.Info(strOutput);
                     process.Close();
                     return strOutput;

@@ -186,9 +186,10 @@ namespace zenmetia
 					proc.StartInfo.CreateNoWindow = true;
 					proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 					proc.Start();
-					proc.WaitForExit();
+					proc.BeginErrorReadLine();
 					StreamReader reader = proc.StandardOutput;
 					output = reader.ReadToEnd();
+					proc.WaitForExit();
 					logger.Info(output);
 					proc.Close();
                     return output;

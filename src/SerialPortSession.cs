@@ -112,7 +112,7 @@ namespace zenmetia
             {
                 Console.WriteLine("-----------------------------------" + (string)usbDevice.GetPropertyValue("ClassGuid"));
 
-                // Only captions containing "(COM" are kept. The first parenthesised group becomes
+                // Only captions containing "(COM" are kept. The last parenthesised group becomes
                 // the port name, so "USB Serial Device (COM3)" gives "COM3".
                 if (usbDevice["Caption"] != null && usbDevice["Caption"].ToString().Contains("(COM"))
                 {
@@ -126,7 +126,7 @@ namespace zenmetia
                                     (string)usbDevice.GetPropertyValue("DeviceID"),
                                     (string)usbDevice.GetPropertyValue("PNPDeviceID"),
                                     (string)usbDevice.GetPropertyValue("Description"),
-                                    matches[0].Value.Trim(new Char[] { '(', ')' })
+                                    matches[matches.Count - 1].Value.Trim(new Char[] { '(', ')' })
                                 )
                             );
                     }
@@ -164,16 +164,17 @@ namespace zenmetia
         {
             string portName = parameters["peripheralId"]?.ToObject<string>();
 
+            // A port left open by an earlier connect is closed first.
+            if (this.serialPort != null && this.serialPort.IsOpen)
+            {
+                this.serialPort.Close();
+            }
+
             // 57600 baud, 8 data bits, no parity, one stop bit.
             this.serialPort = new SerialPort(portName, BaudRate, Parity.None, 8, StopBits.One);
             this.serialPort.ReadTimeout = 2000;
             this.serialPort.RtsEnable = true;
             this.serialPort.DataReceived += new SerialDataReceivedEventHandler(SerialPortDataReceived);
-
-            if (this.serialPort.IsOpen)
-            {
-                this.serialPort.Close();
-            }
 
             try
             {

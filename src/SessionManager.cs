@@ -22,7 +22,7 @@ namespace zenmetia
             var session = this._sessionCreationDelegate.Invoke(webSocket);
 
             webSocket.OnOpen = () => {
-                this.ActiveSessionCount += 1;
+                lock (this) this.ActiveSessionCount += 1;
                 ((App)App.Current).UpdateIconText();
             };
 
@@ -34,7 +34,7 @@ namespace zenmetia
             // handler's reference to it.
             webSocket.OnClose = () =>
             {
-                this.ActiveSessionCount -= 1;
+                lock (this) this.ActiveSessionCount -= 1;
                 ((App)App.Current).UpdateIconText();
                 session.Dispose();
                 session = null;

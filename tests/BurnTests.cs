@@ -1,4 +1,7 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -41,6 +44,36 @@ namespace zenmetia.Tests
                 Assert.EndsWith(":00000001FF", hex.TrimEnd());
                 Assert.Equal(uploadResult, (string)page.Notifications[1]["params"]["compileMsg"]);
                 Assert.False((bool)page.Notifications[1]["params"]["compileStatus"]);
+            }
+        }
+
+        /// <summary>
+        /// An upload script that writes more than a pipe holds, to its output and to its errors,
+        /// still reports back.
+        /// </summary>
+        [Theory]
+        [InlineData("/burn", "No circlebit found, please plugin the hardware!")]
+        [InlineData("/futurebitburn", "No futurebit found, please plugin the hardware!")]
+        [InlineData("/circlebitburn", "No circlebit found, please plugin the hardware!")]
+        [InlineData("/calvotroburn", "No circlebit found, please plugin the hardware!")]
+        public async Task ALoudUploadScriptReportsBack(string path, string uploadResult)
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "loud")).FullName;
+            File.WriteAllText(Path.Combine(folder, "cmd.exe"), "#!/bin/sh\nhead -c 100000 /dev/zero >&2\nhead -c 100000 /dev/zero\necho serialNotFound\n");
+            Process.Start("chmod", "+x " + Path.Combine(folder, "cmd.exe")).WaitForExit();
+            var originalPath = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", folder + ":" + originalPath);
+            try
+            {
+                using (var page = await Page.Open(path))
+                {
+                    Assert.Null((await page.Call(1, "complie", new JObject { { "message", "void setup() { }\nvoid loop() { }\n" } }))["error"]);
+                    Assert.Equal(uploadResult, (string)page.Notifications.Last()["params"]["compileMsg"]);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", originalPath);
             }
         }
 

@@ -74,7 +74,8 @@ namespace zenmetia.Tests
         /// <summary>
         /// Mono's SerialPort never raises DataReceived, so each chunk the board writes is handed
         /// to the session's handler as the event would, once it waits on the session's port.
-        /// Returns the messages the session sends the page.
+        /// The session connects twice, as a page may, and must close the first port. Returns the
+        /// messages the session sends the page.
         /// </summary>
         private static async Task<List<string>> ReceiveFromBoard(Func<Fleck.IWebSocketConnection, Session> createSession, params byte[][] chunks)
         {
@@ -82,9 +83,14 @@ namespace zenmetia.Tests
             using (var board = OpenBoard())
             using (var session = createSession(connection))
             {
-                await session.OnMessage(new JObject { { "jsonrpc", "2.0" }, { "id", 1 }, { "method", "connect" }, { "params", new JObject { { "peripheralId", "COM3" } } } }.ToString());
+                var connect = new JObject { { "jsonrpc", "2.0" }, { "id", 1 }, { "method", "connect" }, { "params", new JObject { { "peripheralId", "COM3" } } } }.ToString();
+                await session.OnMessage(connect);
                 var flags = BindingFlags.Instance | BindingFlags.NonPublic;
-                var port = (SerialPort)session.GetType().GetField("serialPort", flags).GetValue(session);
+                var field = session.GetType().GetField("serialPort", flags);
+                var first = (SerialPort)field.GetValue(session);
+                await session.OnMessage(connect);
+                Assert.False(first.IsOpen);
+                var port = (SerialPort)field.GetValue(session);
                 foreach (var chunk in chunks)
                 {
                     board.Write(chunk, 0, chunk.Length);
