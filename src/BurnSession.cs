@@ -80,13 +80,13 @@ namespace zenmetia
             HttpResponseMessage response = await httpClient.PostAsync(System.Configuration.ConfigurationManager.AppSettings["CompileUrl"], httpContent).ConfigureAwait(false);
             var result = await response.Content.ReadAsStringAsync();
 
-            JObject galteNexSendObject = new JObject();
+            JObject compileResult = new JObject();
             if (response.StatusCode != System.Net.HttpStatusCode.OK)
             {
                 logger.Error(string.Format("Complie Failed, HttpStatusCode:{0}, result:{1}", response.StatusCode, result));
-                galteNexSendObject.Add(new JProperty("compileMsg", "Compile Failed."));
-                galteNexSendObject.Add(new JProperty("compileStatus", false));
-                SendRemoteRequest("compileMsg", galteNexSendObject);
+                compileResult.Add(new JProperty("compileMsg", "Compile Failed."));
+                compileResult.Add(new JProperty("compileStatus", false));
+                SendRemoteRequest("compileMsg", compileResult);
                 return null;
             }
 
@@ -108,17 +108,17 @@ namespace zenmetia
             if (hexFile == null)
             {
                 logger.Info("Complie failed");
-                galteNexSendObject.Add(new JProperty("compileMsg", string.IsNullOrEmpty(log)? "Compile Failed.": log));
-                galteNexSendObject.Add(new JProperty("compileStatus", false));
-                SendRemoteRequest("compileMsg", galteNexSendObject);
+                compileResult.Add(new JProperty("compileMsg", string.IsNullOrEmpty(log)? "Compile Failed.": log));
+                compileResult.Add(new JProperty("compileStatus", false));
+                SendRemoteRequest("compileMsg", compileResult);
                 return null;
 
             }
             else
             {
                 logger.Info("Complie successful");
-                galteNexSendObject.Add(new JProperty("compileMsg", "Compile Successful:\n" + log));
-                SendRemoteRequest("compileMsg", galteNexSendObject);
+                compileResult.Add(new JProperty("compileMsg", "Compile Successful:\n" + log));
+                SendRemoteRequest("compileMsg", compileResult);
             }
 
             bool isWriteCorrect = writeFile(hexFile);
@@ -127,38 +127,34 @@ namespace zenmetia
                 JObject writeFileresult = new JObject();
                 writeFileresult.Add(new JProperty("compileMsg", "hex file write failed"));
                 writeFileresult.Add(new JProperty("compileStatus", false));
-                JObject writeFileparameter = writeFileresult;
-                SendRemoteRequest("compileMsg", writeFileparameter);
+                SendRemoteRequest("compileMsg", writeFileresult);
                 return null;
 
             }
 
             string batRunData = runBatFile();
 
-            JObject runFailed = new JObject();
-            runFailed.Add(new JProperty("compileMsg", "Upload Successfully!"));
-            JObject runbatParameter = runFailed;
+            JObject uploadSuccessResult = new JObject();
+            uploadSuccessResult.Add(new JProperty("compileMsg", "Upload Successfully!"));
 
             if (batRunData.Contains("serialNotFound") || batRunData.Contains("bootloaderSerialNotFound"))
             {
                 JObject onFailed = new JObject();
                 onFailed.Add(new JProperty("compileMsg", "No circlebit found, please plugin the hardware!"));
                 onFailed.Add(new JProperty("compileStatus", false));
-                runbatParameter = onFailed;
-                SendRemoteRequest("compileMsg", runbatParameter);
+                SendRemoteRequest("compileMsg", onFailed);
             }
             else if (batRunData.Contains("exec error:"))
             {
-                JObject runFailedd = new JObject();
-                runFailedd.Add(new JProperty("compileMsg", "Upload Failed:" + batRunData));
-                runFailedd.Add(new JProperty("compileStatus", false));
-                runbatParameter = runFailedd;
-                SendRemoteRequest("compileMsg", runbatParameter);
+                JObject runFailed = new JObject();
+                runFailed.Add(new JProperty("compileMsg", "Upload Failed:" + batRunData));
+                runFailed.Add(new JProperty("compileStatus", false));
+                SendRemoteRequest("compileMsg", runFailed);
             }
             else
             {
 
-                SendRemoteRequest("compileMsg", runbatParameter);
+                SendRemoteRequest("compileMsg", uploadSuccessResult);
             }
 
             return null;

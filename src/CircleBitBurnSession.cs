@@ -56,28 +56,25 @@ namespace zenmetia
 
             JObject uploadSuccessResult = new JObject();
             uploadSuccessResult.Add(new JProperty("compileMsg", "Upload Successfully!"));
-            JObject runbatParameter = uploadSuccessResult;
 
             if (batRunData.Contains("serialNotFound") || batRunData.Contains("bootloaderSerialNotFound"))
             {
                 JObject onFailed = new JObject();
                 onFailed.Add(new JProperty("compileMsg", "No circlebit found, please plugin the hardware!"));
                 onFailed.Add(new JProperty("compileStatus", false));
-                runbatParameter = onFailed;
-                SendRemoteRequest("compileMsg", runbatParameter);
+                SendRemoteRequest("compileMsg", onFailed);
             }
             else if (batRunData.Contains("exec error:"))
             {
                 JObject runFailed = new JObject();
                 runFailed.Add(new JProperty("compileMsg", "Upload Failed:" + batRunData));
                 runFailed.Add(new JProperty("compileStatus", false));
-                runbatParameter = runFailed;
-                SendRemoteRequest("compileMsg", runbatParameter);
+                SendRemoteRequest("compileMsg", runFailed);
             }
             else
             {
                 
-                SendRemoteRequest("compileMsg", runbatParameter);
+                SendRemoteRequest("compileMsg", uploadSuccessResult);
             }
 
             return null;
