@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.IO.Ports;
 using System.Threading;
 using System.Threading.Tasks;
@@ -138,7 +137,7 @@ namespace zenmetia
 						var arr = new byte[Rx_char_buffer_QUEUE.Count];
 						Rx_char_buffer_QUEUE.CopyTo(arr, 0);
 						Rx_char_buffer_QUEUE.Clear();
-						var encoded = EncodingHelpers.EncodeBuffer(arr.ToArray(), "base64", null);
+						var encoded = EncodingHelpers.EncodeBuffer(arr, "base64", null);
 						SendRemoteRequest("didReceiveMessage", encoded, null);
 					}
 					i++;

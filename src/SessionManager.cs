@@ -23,7 +23,7 @@ namespace zenmetia
 
             webSocket.OnOpen = () => {
                 lock (this) this.ActiveSessionCount += 1;
-                ((App)App.Current).UpdateIconText();
+                App.Current.UpdateIconText();
             };
 
             webSocket.OnMessage = async (message) => await session.OnMessage(message);
@@ -35,7 +35,7 @@ namespace zenmetia
             webSocket.OnClose = () =>
             {
                 lock (this) this.ActiveSessionCount -= 1;
-                ((App)App.Current).UpdateIconText();
+                App.Current.UpdateIconText();
                 session.Dispose();
                 session = null;
             };
